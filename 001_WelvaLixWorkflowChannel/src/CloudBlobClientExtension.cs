@@ -1,0 +1,53 @@
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Blob;
+using System;
+
+namespace WelvaLix.WorkflowChannel
+{
+    internal static class CloudBlobClientExtension
+    {
+
+        public static CloudBlockBlob GetBlockBlobReference(this CloudBlobClient client, string blobAddress)
+        {
+            return new CloudBlockBlob(AppendPathToUri(client.BaseUri, blobAddress, client.DefaultDelimiter),client.Credentials);
+        }
+
+        public static Uri AppendPathToUri(Uri uri, string relativeOrAbslouteUri, string sep)
+        {
+            Uri uriResult;
+            // Check if we have a well urlencoded http based url
+            if (Uri.TryCreate(relativeOrAbslouteUri, UriKind.Absolute, out uriResult)
+                && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps))
+            {
+                // Check if the base passed is correct
+                if (uri.IsBaseOf(uriResult))
+                {
+                    return uriResult;
+                }
+                else
+                {
+                    Uri fileAQ = new Uri(relativeOrAbslouteUri);
+                    return new Uri(uri, fileAQ.AbsolutePath);
+                }
+            }
+            else // We have partial http base + path or only relative file
+            {
+                UriBuilder result = new UriBuilder(uri);
+                string path = null;
+
+                if (result.Path.EndsWith(sep))
+                {
+                    path = relativeOrAbslouteUri;
+                }
+                else
+                {
+                    path = sep + relativeOrAbslouteUri;
+                }
+
+                string escapepath = Uri.EscapeUriString(path);
+                result.Path += escapepath;
+                return result.Uri;
+            }
+        }
+    }
+}
