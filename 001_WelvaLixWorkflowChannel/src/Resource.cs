@@ -7,7 +7,7 @@ namespace WelvaLix.WorkflowChannel
         public string Name { get; set; }
         public string ContentType { get; set; }
         public Int64 Length { get; set; }
-        public Object Body { get; set; }
+        public dynamic Body { get; set; }
         public DateTime LastModifiedUtc { get; set; }
         public System.Collections.Specialized.NameValueCollection Metadata { get; set; }
         public Uri Uri { get; set; }

@@ -264,7 +264,7 @@ namespace WelvaLix.WorkflowChannel
             {
                 var flags = BindingFlags.Instance | BindingFlags.NonPublic;
                 var type = scope.GetType();
-                var obj = type.GetField("originalScope", flags).GetValue(scope);
+                var obj = type.GetField("originalScope", flags)?.GetValue(scope);
                 if (obj != null)
                 {
                     OperationContext ctx = obj.GetType().GetField("originalContext", flags).GetValue(obj) as OperationContext;

@@ -194,7 +194,7 @@ namespace WelvaLix.WorkflowChannel {
             {
                 try
                 {
-                    return System.Web.HttpRuntime.CodegenDir;
+                    return System.Web.HttpRuntime.CodegenDir ?? Path.GetTempPath().TrimEnd('\\');
                 }
                 catch
                 {
