@@ -260,7 +260,9 @@ namespace WelvaLix.WorkflowChannel
         private static Dictionary<string, string> GetQuery(Message message)
         {
             string query = string.Empty;
-            using (var scope = new OperationContextScope((OperationContext)null))
+            // Mono's OperationContextScope refuses a null context, so the scope carries the current one.
+            if (OperationContext.Current != null)
+            using (var scope = new OperationContextScope(OperationContext.Current))
             {
                 var flags = BindingFlags.Instance | BindingFlags.NonPublic;
                 var type = scope.GetType();

@@ -23,7 +23,7 @@ using System.Diagnostics;
         public IAsyncResult BeginSend(Message message, TimeSpan timeout, AsyncCallback callback, object state)
         {
             this.ThrowIfDisposedOrNotOpen();
-            RemoteAddress.ApplyTo(message);
+            ApplyRemoteAddress(message);
             WorkflowApplication wf = WfHelper.CreateWorkflowApplication(message, repositorySettingName, trackingParticipent);            
             return wf.BeginRun(timeout, callback, state);
         }
@@ -42,7 +42,7 @@ using System.Diagnostics;
         public void Send(Message message, TimeSpan timeout)
         {
             this.ThrowIfDisposedOrNotOpen();
-            RemoteAddress.ApplyTo(message);
+            ApplyRemoteAddress(message);
             var res = WfHelper.WorkflowInvoker(message, repositorySettingName, timeout, trackingParticipent);
         }
     }

@@ -36,7 +36,7 @@ using System.Diagnostics;
         public IAsyncResult BeginRequest(Message message, TimeSpan timeout, AsyncCallback callback, object state)
         {
             this.ThrowIfDisposedOrNotOpen();
-            RemoteAddress.ApplyTo(message);
+            ApplyRemoteAddress(message);
             WorkflowApplication wf = WfHelper.CreateWorkflowApplication(message, repositorySettingName, trackingParticipent);
             return wf.BeginRun(timeout, callback, state);
         }
@@ -54,7 +54,7 @@ using System.Diagnostics;
         public virtual Message Request(Message message, TimeSpan timeout)
         {
             this.ThrowIfDisposedOrNotOpen();
-            RemoteAddress.ApplyTo(message);
+            ApplyRemoteAddress(message);
             Message result = WfHelper.WorkflowInvoker(message, repositorySettingName, timeout, trackingParticipent);
             return result;
         }

@@ -20,6 +20,16 @@ namespace WelvaLix.CustomChannels.Common
 
         public Uri Via { get; private set; }
 
+        /// <summary>
+        /// Addresses the message to RemoteAddress, as EndpointAddress.ApplyTo does; Mono leaves ApplyTo unimplemented.
+        /// </summary>
+        protected void ApplyRemoteAddress(Message message)
+        {
+            message.Headers.To = RemoteAddress.Uri;
+            foreach (var header in RemoteAddress.Headers)
+                message.Headers.Add(header.ToMessageHeader());
+        }
+
         protected override void OnAbort()
         {
         }
