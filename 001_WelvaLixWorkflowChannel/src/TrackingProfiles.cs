@@ -17,7 +17,8 @@ namespace WelvaLix.WorkflowChannel
         {
             TrackingProfile profile = null;
 
-            TrackingSection section = (TrackingSection)WebConfigurationManager.GetSection("system.serviceModel/tracking");
+            // ConfigurationManager: outside ASP.NET, Mono's WebConfigurationManager swaps the process's app.config for web.config.
+            TrackingSection section = (TrackingSection)System.Configuration.ConfigurationManager.GetSection("system.serviceModel/tracking");
 
             if (section == null)
             {

@@ -37,7 +37,7 @@ namespace WelvaLix.WorkflowChannel {
 
             if (TrackingParticipant == null)
             {
-                var tsec = (System.ServiceModel.Activities.Tracking.Configuration.TrackingSection)System.Web.Configuration.WebConfigurationManager.GetSection("system.serviceModel/tracking");
+                var tsec = (System.ServiceModel.Activities.Tracking.Configuration.TrackingSection)System.Configuration.ConfigurationManager.GetSection("system.serviceModel/tracking");
                 if (tsec != null)
                 {
                     var tp = tsec.TrackingProfiles.FirstOrDefault(p => p.Name == _element.TrackingProfileName && p.ActivityDefinitionId == "*");
