@@ -135,7 +135,7 @@ namespace WelvaLix.WorkflowChannel {
                                     else
                                     {
                                         var temp = AssemblyContainerName.Split(new char[]{'?'}, 2);
-                                        urlFormat = HttpUtility.HtmlDecode(temp[0].Trim('/') + "/" + assemblyName + (temp.Count() == 2 ? "?" + temp[1] : ""));
+                                        urlFormat = System.Net.WebUtility.HtmlDecode(temp[0].Trim('/') + "/" + assemblyName + (temp.Count() == 2 ? "?" + temp[1] : ""));
                                     }
                                     System.Diagnostics.Trace.TraceInformation("ResolveInternalAssembly: GetBytes '{0}'", urlFormat);
                                     HttpClient httpClient = new HttpClient();
@@ -194,7 +194,8 @@ namespace WelvaLix.WorkflowChannel {
             {
                 try
                 {
-                    return System.Web.HttpRuntime.CodegenDir ?? Path.GetTempPath().TrimEnd('\\');
+                    // Outside ASP.NET (no .appPath) System.Web is not touched: Mono's would swap the process's app.config for web.config.
+                    return (AppDomain.CurrentDomain.GetData(".appPath") == null ? null : System.Web.HttpRuntime.CodegenDir) ?? Path.GetTempPath().TrimEnd('\\');
                 }
                 catch
                 {
