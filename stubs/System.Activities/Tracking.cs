@@ -22,7 +22,9 @@ namespace System.Activities.Tracking
     {
         protected internal override void Track(TrackingRecord record, TimeSpan timeout)
         {
-            Trace.TraceInformation("[{0}] {1}{2}", record.InstanceId, record,
+            var instanceRecord = record as WorkflowInstanceRecord;
+            Trace.TraceInformation("[{0}] {1} {2}{3}", record.InstanceId,
+                instanceRecord == null ? record.GetType().Name : instanceRecord.ActivityDefinitionId, instanceRecord == null ? "" : instanceRecord.State,
                 string.Concat(record.Annotations.Select(a => string.Format(" {0}={1}", a.Key, a.Value))));
         }
     }
@@ -128,11 +130,6 @@ namespace System.Activities.Tracking
 
         public string ActivityDefinitionId { get; private set; }
         public string State { get; private set; }
-
-        public override string ToString()
-        {
-            return string.Format("WorkflowInstanceRecord {0} {1}", ActivityDefinitionId, State);
-        }
     }
 }
 
