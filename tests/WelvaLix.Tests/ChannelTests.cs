@@ -15,7 +15,6 @@ namespace WelvaLix.Tests
     public class ChannelTests
     {
         const string Core = "urn:property_insight/2009/09/ms/core";
-        const string Failing = "<w:SendHttpRequest Method=\"GET\" AddressUri=\"http://127.0.0.1:1/\" Content=\"[_content]\" />";
         const string Content = "<x:Property Name=\"_content\" Type=\"InArgument(h:HttpContent)\" />";
 
         static Message NewRequest(string text = "hi")
@@ -56,13 +55,17 @@ namespace WelvaLix.Tests
             var application = WfHelper.CreateWorkflowApplication(request, "UseDevelopmentStorage=true", null);
             Assert.Equal("ping", WfHelper.Run(application, TimeSpan.FromMinutes(1), request).GetBody<string>());
 
-            Repository.Put("failing.xaml", Repository.Workflow(Failing, Repository.Members + Content));
-            request = NewRequest();
-            request.Headers.To = new Uri("net.wf://repository/tests?xaml=failing.xaml");
-            application = WfHelper.CreateWorkflowApplication(request, "UseDevelopmentStorage=true", null);
-            var reply = WfHelper.Run(application, TimeSpan.FromMinutes(1), request);
-            Assert.True(reply.IsFault);
-            Assert.Equal("urn:testResponse", reply.Headers.Action);
+            using (var listener = new Listener(500))
+            {
+                Repository.Put("failing.xaml", Repository.Workflow(
+                    "<w:SendHttpRequest Method=\"GET\" AddressUri=\"" + listener.Address + "\" Content=\"[_content]\" />", Repository.Members + Content));
+                request = NewRequest();
+                request.Headers.To = new Uri("net.wf://repository/tests?xaml=failing.xaml");
+                application = WfHelper.CreateWorkflowApplication(request, "UseDevelopmentStorage=true", null);
+                var reply = WfHelper.Run(application, TimeSpan.FromMinutes(1), request);
+                Assert.Equal("urn:testResponse", reply.Headers.Action);
+                Assert.Contains("500", MessageFault.CreateFault(reply, int.MaxValue).Reason.GetMatchingTranslation().Text);
+            }
         }
 
         [Fact]
