@@ -52,7 +52,7 @@ namespace WelvaLix.WorkflowChannel
                         {
                             // Using the blob endpoint directly
                             url = string.Format("https://{0}.blob.core.windows.net/{1}/{2}?{3}",
-                                    originalQuery["ns"], container, name, originalQuery["__fullQuery__"]);
+                                    Uri.EscapeDataString(originalQuery["ns"]), container, name, originalQuery["__fullQuery__"]);
                             blob = new CloudBlockBlob(new Uri(url));
                             blobClient = blob.ServiceClient;
                            
@@ -186,6 +186,8 @@ namespace WelvaLix.WorkflowChannel
                 var storageParts = settingName.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
                     .FirstOrDefault(i => i.StartsWith("AccountName="));
                 if (storageParts != null) settingName = storageParts.Split(new char[] { '=' }, 2).LastOrDefault();
+                else settingName = string.Join(";", settingName.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+                    .Where(i => !i.StartsWith("SharedAccessSignature=") && !i.StartsWith("AccountKey=")));
                 if (!string.IsNullOrEmpty(xamlLocation) || !string.IsNullOrEmpty(metadataLocation))
                 {
 

@@ -7,11 +7,13 @@ using System.IdentityModel.Tokens;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Security;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 
 namespace WelvaLix.WorkflowChannel
@@ -27,6 +29,10 @@ namespace WelvaLix.WorkflowChannel
         public static string Username = "_username";
         public static string Password = "_password";
         public static string UrlQuery = "_urlQuery";
+
+        // The completion of each application, for an EndRun that comes after the workflow has completed
+        static readonly ConditionalWeakTable<System.Activities.WorkflowApplication, TaskCompletionSource<System.Activities.WorkflowApplicationCompletedEventArgs>> completions =
+            new ConditionalWeakTable<System.Activities.WorkflowApplication, TaskCompletionSource<System.Activities.WorkflowApplicationCompletedEventArgs>>();
 
         public static System.Activities.WorkflowApplication CreateWorkflowApplication(Message message, string repositorySettingName, System.Activities.Tracking.TrackingParticipant trackingParticipent)
         {
@@ -66,6 +72,7 @@ namespace WelvaLix.WorkflowChannel
             wfa.Completed = delegate (System.Activities.WorkflowApplicationCompletedEventArgs e)
             {
                 Trace.TraceInformation("[{0}] Worfklow '{1}' Completed, state = {2}", e.InstanceId, name, e.CompletionState);
+                completions.GetOrCreateValue(wfa).TrySetResult(e);
 
                 if (e.Outputs != null && e.Outputs.Count > 0)
                 {
@@ -148,9 +155,11 @@ namespace WelvaLix.WorkflowChannel
                 }
                 wfc.Set();
             };
+            completions.GetOrCreateValue(wfa).Task.ContinueWith(t => wfa.Completed(t.Result));
 
             wfa.EndRun(result);
-            wfc.WaitOne(TimeSpan.FromMinutes(10));
+            if (!wfc.WaitOne(TimeSpan.FromMinutes(10)))
+                message = Message.CreateMessage(request.Version, MessageFault.CreateFault(new FaultCode("Workflow"), "Workflow has not completed"), string.IsNullOrEmpty(request.Headers.Action) ? null : request.Headers.Action + "Response");
 
             return message;
         }
@@ -193,7 +202,8 @@ namespace WelvaLix.WorkflowChannel
             };
 
             wfa.Run(timeout);
-            wfc.WaitOne(TimeSpan.FromMinutes(10));
+            if (!wfc.WaitOne(TimeSpan.FromMinutes(10)))
+                message = Message.CreateMessage(request.Version, MessageFault.CreateFault(new FaultCode("Workflow"), "Workflow has not completed"), string.IsNullOrEmpty(request.Headers.Action) ? null : request.Headers.Action + "Response");
 
             return message;
         }

@@ -77,6 +77,9 @@ namespace WelvaLix.WorkflowChannel {
         protected override void OnOpen(TimeSpan timeout) { }
         protected override void OnClosed()
         {
+            AppDomain.CurrentDomain.AssemblyResolve -= ResolveAssembly;
+            AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve -= ResolveAssembly;
+            AppDomain.CurrentDomain.TypeResolve -= ResolveAssembly;
             base.OnClosed();
         }
 
@@ -108,7 +111,7 @@ namespace WelvaLix.WorkflowChannel {
                     if (!string.IsNullOrEmpty(AssemblyContainerName) && AssemblyContainerName != "?")
                     {
                         var repositorySettingName = RuntimeRepository.GetConfigString(RuntimeRepository.VirtualBridgesStorageSettingName, ConfigHelper.GetValueFromAlias(RepositorySettingName));
-                        lock (domain.FriendlyName)
+                        lock (string.Intern(domain.FriendlyName))
                         {
                             Dictionary<string, System.Reflection.Assembly> loaded = domain.GetData(RuntimeRepository.VirtualBridgesStorageCacheAssemblies) as Dictionary<string, System.Reflection.Assembly>;
                             if (loaded == null)
@@ -138,8 +141,8 @@ namespace WelvaLix.WorkflowChannel {
                                         urlFormat = System.Net.WebUtility.HtmlDecode(temp[0].Trim('/') + "/" + assemblyName + (temp.Count() == 2 ? "?" + temp[1] : ""));
                                     }
                                     System.Diagnostics.Trace.TraceInformation("ResolveInternalAssembly: GetBytes '{0}'", urlFormat);
-                                    HttpClient httpClient = new HttpClient();
-                                    bytes = httpClient.GetByteArrayAsync(urlFormat).Result;
+                                    using (HttpClient httpClient = new HttpClient())
+                                        bytes = httpClient.GetByteArrayAsync(urlFormat).Result;
                                 }
                                 else
                                     bytes = RuntimeRepository.GetResource(repositorySettingName,

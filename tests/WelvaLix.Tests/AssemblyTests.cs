@@ -2,6 +2,7 @@ using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
+using System.ServiceModel.Channels;
 using Microsoft.CSharp;
 using WelvaLix.WorkflowChannel;
 using Xunit;
@@ -53,6 +54,12 @@ namespace WelvaLix.Tests
                 Assert.Equal("GET /lib?asm=ExtraFromHttp", listener.Received.Result.Item1);
                 Assert.True(Cache.ContainsKey("ExtraFromHttp"));
             }
+            // A closed factory no longer resolves assemblies.
+            using (var listener = new Listener(200, Compile("ExtraAfterClose")))
+            {
+                Repository.Factory<IRequestChannel>(new WorkflowTransportBindingElement { ContainerNameForAssemblies = listener.Address + "lib?asm=*" }).Close();
+                Assert.ThrowsAny<IOException>(() => System.Reflection.Assembly.Load("ExtraAfterClose"));
+            }
         }
 
         [Fact]
@@ -60,7 +67,7 @@ namespace WelvaLix.Tests
         {
             var bytes = Compile("ExtraTurnedOff");
             Repository.Blob("ExtraTurnedOff", "assemblies").UploadFromByteArray(bytes, 0, bytes.Length);
-            // Every factory leaves its resolve handler in its AppDomain, so this one runs alone in a new one.
+            // Every open factory keeps its resolve handler in its AppDomain, so this one runs alone in a new one.
             var domain = AppDomain.CreateDomain("off", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {

@@ -1,5 +1,7 @@
 using System;
 using System.IdentityModel.Tokens;
+using System.ServiceModel.Channels;
+using WelvaLix.WorkflowChannel;
 using Xunit;
 
 namespace WelvaLix.Tests
@@ -41,6 +43,13 @@ namespace WelvaLix.Tests
         {
             Assert.Contains("GetResource 'missing.xaml' from storage",
                 Assert.ThrowsAny<Exception>(() => Repository.Request("net.wf://repository/tests?xaml=missing.xaml")).Message);
+            // A connection string with a shared access signature: the error names the storage without the signature.
+            var request = Message.CreateMessage(MessageVersion.Soap12WSAddressing10, "urn:test", "hi");
+            request.Headers.To = new Uri("net.wf://repository/tests?xaml=missing.xaml");
+            var message = Assert.ThrowsAny<Exception>(() => WfHelper.CreateWorkflowApplication(request,
+                "BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1;SharedAccessSignature=sv=2018-03-28&sr=c&sp=r&sig=c2VjcmV0", null)).Message;
+            Assert.Contains("GetResource 'missing.xaml' from storage 'BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1/tests'", message);
+            Assert.DoesNotContain("sig=", message);
             Assert.Contains("Missing some parameters",
                 Assert.ThrowsAny<Exception>(() => Repository.Request("net.wf://repository/tests?xaml=echo.xaml&sig=abc&sr=b")).Message);
         }

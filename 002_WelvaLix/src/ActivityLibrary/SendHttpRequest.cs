@@ -113,7 +113,7 @@ namespace WelvaLix.ActivityLibrary
                 ex.Data.Add("Location", this.DisplayName);
                 ex.Data.Add("Uri", this.AddressUri.Get(context));
                 ex.Data.Add("Method", this.Method.ToString());
-                throw ex;
+                throw;
             }
         }
 
