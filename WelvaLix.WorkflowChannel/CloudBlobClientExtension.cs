@@ -12,11 +12,11 @@ namespace WelvaLix.WorkflowChannel
             return new CloudBlockBlob(AppendPathToUri(client.BaseUri, blobAddress, client.DefaultDelimiter),client.Credentials);
         }
 
-        public static Uri AppendPathToUri(Uri uri, string relativeOrAbslouteUri, string sep)
+        public static Uri AppendPathToUri(Uri uri, string relativeOrAbsoluteUri, string sep)
         {
             Uri uriResult;
             // Check if we have a well urlencoded http based url
-            if (Uri.TryCreate(relativeOrAbslouteUri, UriKind.Absolute, out uriResult)
+            if (Uri.TryCreate(relativeOrAbsoluteUri, UriKind.Absolute, out uriResult)
                 && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps))
             {
                 // Check if the base passed is correct
@@ -26,7 +26,7 @@ namespace WelvaLix.WorkflowChannel
                 }
                 else
                 {
-                    Uri fileAQ = new Uri(relativeOrAbslouteUri);
+                    Uri fileAQ = new Uri(relativeOrAbsoluteUri);
                     return new Uri(uri, fileAQ.AbsolutePath);
                 }
             }
@@ -37,11 +37,11 @@ namespace WelvaLix.WorkflowChannel
 
                 if (result.Path.EndsWith(sep))
                 {
-                    path = relativeOrAbslouteUri;
+                    path = relativeOrAbsoluteUri;
                 }
                 else
                 {
-                    path = sep + relativeOrAbslouteUri;
+                    path = sep + relativeOrAbsoluteUri;
                 }
 
                 string escapepath = Uri.EscapeUriString(path);

@@ -183,9 +183,9 @@ namespace WelvaLix.WorkflowChannel
             {
                 string reason = ex.InnerException == null ? ex.Message : ex.InnerException.Message;
 
-                var storageParts = settingName.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+                var accountNamePart = settingName.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
                     .FirstOrDefault(i => i.StartsWith("AccountName="));
-                if (storageParts != null) settingName = storageParts.Split(new char[] { '=' }, 2).LastOrDefault();
+                if (accountNamePart != null) settingName = accountNamePart.Split(new char[] { '=' }, 2).LastOrDefault();
                 else settingName = string.Join(";", settingName.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
                     .Where(i => !i.StartsWith("SharedAccessSignature=") && !i.StartsWith("AccountKey=")));
                 if (!string.IsNullOrEmpty(xamlLocation) || !string.IsNullOrEmpty(metadataLocation))

@@ -34,18 +34,18 @@ namespace WelvaLix.WorkflowChannel
         static readonly ConditionalWeakTable<System.Activities.WorkflowApplication, TaskCompletionSource<System.Activities.WorkflowApplicationCompletedEventArgs>> completions =
             new ConditionalWeakTable<System.Activities.WorkflowApplication, TaskCompletionSource<System.Activities.WorkflowApplicationCompletedEventArgs>>();
 
-        public static System.Activities.WorkflowApplication CreateWorkflowApplication(Message message, string repositorySettingName, System.Activities.Tracking.TrackingParticipant trackingParticipent)
+        public static System.Activities.WorkflowApplication CreateWorkflowApplication(Message message, string repositorySettingName, System.Activities.Tracking.TrackingParticipant trackingParticipant)
         {
-            var p = PreProcessing(message, repositorySettingName, trackingParticipent);
+            var p = PreProcessing(message, repositorySettingName, trackingParticipant);
 
             string name = p.name;
 
             var wfa = new System.Activities.WorkflowApplication(p.activity, p.inputs);
 
-            if (trackingParticipent != null && trackingParticipent.TrackingProfile != null)
+            if (trackingParticipant != null && trackingParticipant.TrackingProfile != null)
             {
-                wfa.Extensions.Add(trackingParticipent);
-                var query = trackingParticipent.TrackingProfile.Queries.FirstOrDefault(q => q.GetType() == typeof(System.Activities.Tracking.WorkflowInstanceQuery));
+                wfa.Extensions.Add(trackingParticipant);
+                var query = trackingParticipant.TrackingProfile.Queries.FirstOrDefault(q => q.GetType() == typeof(System.Activities.Tracking.WorkflowInstanceQuery));
                 if(query != null)
                 {
                     if (query.QueryAnnotations.ContainsKey("__activityName"))
@@ -104,13 +104,13 @@ namespace WelvaLix.WorkflowChannel
             Message message = null;
 
             var f = BindingFlags.Instance | BindingFlags.NonPublic;
-            var type1 = typeof(System.Activities.WorkflowApplication).GetNestedType("RunAsyncResult", f);
-            var prop1 = type1.BaseType.GetProperty("Instance", f);
-            var wfa = prop1.GetValue(result, null) as System.Activities.WorkflowApplication;
+            var runAsyncResultType = typeof(System.Activities.WorkflowApplication).GetNestedType("RunAsyncResult", f);
+            var instanceProperty = runAsyncResultType.BaseType.GetProperty("Instance", f);
+            var wfa = instanceProperty.GetValue(result, null) as System.Activities.WorkflowApplication;
 
-            var obj1 = result.AsyncState.GetType().GetField("Rpc", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(result.AsyncState);
-            var prop2 = System.Type.GetType("System.ServiceModel.Dispatcher.ProxyRpc, System.ServiceModel, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089").GetField("Request", f);
-            var request = prop2.GetValue(obj1) as Message;
+            var rpc = result.AsyncState.GetType().GetField("Rpc", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(result.AsyncState);
+            var requestField = System.Type.GetType("System.ServiceModel.Dispatcher.ProxyRpc, System.ServiceModel, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089").GetField("Request", f);
+            var request = requestField.GetValue(rpc) as Message;
 
             wfa.Completed = delegate (System.Activities.WorkflowApplicationCompletedEventArgs e)
             {
@@ -208,17 +208,17 @@ namespace WelvaLix.WorkflowChannel
             return message;
         }
 
-        public static Message WorkflowInvoker(Message message, string repositorySettingName, TimeSpan timeout, System.Activities.Tracking.TrackingParticipant trackingParticipent)
+        public static Message WorkflowInvoker(Message message, string repositorySettingName, TimeSpan timeout, System.Activities.Tracking.TrackingParticipant trackingParticipant)
         {
-            var p = PreProcessing(message, repositorySettingName, trackingParticipent);
+            var p = PreProcessing(message, repositorySettingName, trackingParticipant);
             string name = p.name;
 
             var wfi = new System.Activities.WorkflowInvoker(p.activity);
 
-            if (trackingParticipent != null && trackingParticipent.TrackingProfile != null)
+            if (trackingParticipant != null && trackingParticipant.TrackingProfile != null)
             {
-                wfi.Extensions.Add(trackingParticipent);
-                var query = trackingParticipent.TrackingProfile.Queries.FirstOrDefault(q => q.GetType() == typeof(System.Activities.Tracking.WorkflowInstanceQuery));
+                wfi.Extensions.Add(trackingParticipant);
+                var query = trackingParticipant.TrackingProfile.Queries.FirstOrDefault(q => q.GetType() == typeof(System.Activities.Tracking.WorkflowInstanceQuery));
                 if (query != null)
                 {
                     if (query.QueryAnnotations.ContainsKey("__activityName"))
@@ -366,13 +366,13 @@ namespace WelvaLix.WorkflowChannel
             return dict;
         }
 
-        private static dynamic PreProcessing(Message message, string repositorySettingName, System.Activities.Tracking.TrackingParticipant trackingParticipent)
+        private static dynamic PreProcessing(Message message, string repositorySettingName, System.Activities.Tracking.TrackingParticipant trackingParticipant)
         {
             var dict = GetQuery(message);
             if (!dict.ContainsKey("xaml"))
                 throw new Exception("Missing 'xaml' value in the uri.query expression");
 
-            var xf = dict["xaml"];
+            var xamlName = dict["xaml"];
             Resource r = null;
 
             var authority = message.Headers.To.Authority.Trim('/').ToLower();
@@ -384,7 +384,7 @@ namespace WelvaLix.WorkflowChannel
             {
                 repository = dict.ContainsKey("repository") ? dict["repository"] : repository;
 
-                r = RuntimeRepository.GetResource(repositorySettingName, repository, xf, true,
+                r = RuntimeRepository.GetResource(repositorySettingName, repository, xamlName, true,
                     dict.ContainsKey("settings") ? dict["settings"] : string.Empty, dict);
             }
             else
@@ -393,7 +393,7 @@ namespace WelvaLix.WorkflowChannel
             }
 
             if (string.IsNullOrEmpty(r.Body))
-                throw new Exception(string.Format("Empty Activity '{0}' in the repository {1} is null or empty", xf, repository));
+                throw new Exception(string.Format("Empty Activity '{0}' in the repository {1} is null or empty", xamlName, repository));
 
             if (r.Metadata != null && string.IsNullOrEmpty(r.Metadata.Get(WfHelper.UrlQuery)))
             {
@@ -429,14 +429,14 @@ namespace WelvaLix.WorkflowChannel
             }
 
             if (activity == null)
-                throw new NullReferenceException(string.Format("Load activity '{0}' from the resource failed", xf));
+                throw new NullReferenceException(string.Format("Load activity '{0}' from the resource failed", xamlName));
 
             if (!((activity as System.Activities.DynamicActivity).Properties.Contains(InArgumentName)
                 && (activity as System.Activities.DynamicActivity).Properties.Contains(OutArgumentName))
                 ||
                 !(activity as System.Activities.DynamicActivity).Properties.Contains(InMetadataArgumentName) && r.Metadata.Count > 0)
             {
-                throw new Exception(string.Format("Missing one or more arguments (_inMessage, _outMessage, _metadata) in the Activity '{0}', repository = {1}", xf, repository));
+                throw new Exception(string.Format("Missing one or more arguments (_inMessage, _outMessage, _metadata) in the Activity '{0}', repository = {1}", xamlName, repository));
             }
 
             Message msg = null;
@@ -450,12 +450,12 @@ namespace WelvaLix.WorkflowChannel
             if (r.Metadata.Count > 0)
                 inputs.Add(InMetadataArgumentName, new System.Collections.Specialized.NameValueCollection(r.Metadata));
 
-            if (trackingParticipent != null && !string.IsNullOrEmpty(r.Metadata[TrackingProfileName]))
-                trackingParticipent.TrackingProfile = TrackingProfiles.GetProfile(r.Metadata[TrackingProfileName], r.Name);
+            if (trackingParticipant != null && !string.IsNullOrEmpty(r.Metadata[TrackingProfileName]))
+                trackingParticipant.TrackingProfile = TrackingProfiles.GetProfile(r.Metadata[TrackingProfileName], r.Name);
 
             return new
             {
-                name = xf,
+                name = xamlName,
                 activity,
                 inputs
             };

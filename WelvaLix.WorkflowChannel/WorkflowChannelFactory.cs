@@ -105,10 +105,10 @@ namespace WelvaLix.WorkflowChannel {
                         return asm;
                     }
 
-                    var AssemblyContainerName = RuntimeRepository.GetConfigString(RuntimeRepository.VirtualBridgesStorageContainerNameForAssemblies,
+                    var assemblyContainerName = RuntimeRepository.GetConfigString(RuntimeRepository.VirtualBridgesStorageContainerNameForAssemblies,
                         ConfigHelper.GetValueFromAlias(ContainerNameForAssemblies, "assemblies"));
 
-                    if (!string.IsNullOrEmpty(AssemblyContainerName) && AssemblyContainerName != "?")
+                    if (!string.IsNullOrEmpty(assemblyContainerName) && assemblyContainerName != "?")
                     {
                         var repositorySettingName = RuntimeRepository.GetConfigString(RuntimeRepository.VirtualBridgesStorageSettingName, ConfigHelper.GetValueFromAlias(RepositorySettingName));
                         lock (string.Intern(domain.FriendlyName))
@@ -129,24 +129,24 @@ namespace WelvaLix.WorkflowChannel {
                             loaded.TryGetValue(assemblyName, out asm);
                             if (asm == null)
                             {
-                                var urlFormat = AssemblyContainerName; 
+                                var url = assemblyContainerName; 
                                 Byte[] bytes = null;
-                                if (AssemblyContainerName.StartsWith("http"))
+                                if (assemblyContainerName.StartsWith("http"))
                                 {
-                                    if (AssemblyContainerName.EndsWith("?asm=*")) 
-                                        urlFormat = AssemblyContainerName.Trim('*') + assemblyName;
+                                    if (assemblyContainerName.EndsWith("?asm=*")) 
+                                        url = assemblyContainerName.Trim('*') + assemblyName;
                                     else
                                     {
-                                        var temp = AssemblyContainerName.Split(new char[]{'?'}, 2);
-                                        urlFormat = System.Net.WebUtility.HtmlDecode(temp[0].Trim('/') + "/" + assemblyName + (temp.Count() == 2 ? "?" + temp[1] : ""));
+                                        var parts = assemblyContainerName.Split(new char[]{'?'}, 2);
+                                        url = System.Net.WebUtility.HtmlDecode(parts[0].Trim('/') + "/" + assemblyName + (parts.Count() == 2 ? "?" + parts[1] : ""));
                                     }
-                                    System.Diagnostics.Trace.TraceInformation("ResolveInternalAssembly: GetBytes '{0}'", urlFormat);
+                                    System.Diagnostics.Trace.TraceInformation("ResolveInternalAssembly: GetBytes '{0}'", url);
                                     using (HttpClient httpClient = new HttpClient())
-                                        bytes = httpClient.GetByteArrayAsync(urlFormat).Result;
+                                        bytes = httpClient.GetByteArrayAsync(url).Result;
                                 }
                                 else
                                     bytes = RuntimeRepository.GetResource(repositorySettingName,
-                                                AssemblyContainerName,
+                                                assemblyContainerName,
                                                     assemblyName, false).Body;
                                 if (bytes != null)
                                 {

@@ -10,7 +10,7 @@ using System.Diagnostics;
     class WorkflowOutputChannel : OutputChannelBase, IOutputChannel
     {
         string repositorySettingName = null;
-        TrackingParticipant trackingParticipent = null;
+        TrackingParticipant trackingParticipant = null;
         internal WorkflowOutputChannel(
             ChannelManagerBase factory, 
             System.ServiceModel.EndpointAddress remoteAddress, 
@@ -18,13 +18,13 @@ using System.Diagnostics;
         {
             Trace.TraceInformation("WorkflowOutputChannel is initiated for remoteAddress={0}", remoteAddress);
             repositorySettingName = (factory as WorkflowChannelFactory<IOutputChannel>).RepositorySettingName;
-            trackingParticipent = (factory as WorkflowChannelFactory<IOutputChannel>).TrackingParticipant;
+            trackingParticipant = (factory as WorkflowChannelFactory<IOutputChannel>).TrackingParticipant;
         }
         public IAsyncResult BeginSend(Message message, TimeSpan timeout, AsyncCallback callback, object state)
         {
             this.ThrowIfDisposedOrNotOpen();
             ApplyRemoteAddress(message);
-            WorkflowApplication wf = WfHelper.CreateWorkflowApplication(message, repositorySettingName, trackingParticipent);            
+            WorkflowApplication wf = WfHelper.CreateWorkflowApplication(message, repositorySettingName, trackingParticipant);            
             return wf.BeginRun(timeout, callback, state);
         }
         public IAsyncResult BeginSend(Message message, AsyncCallback callback, object state)
@@ -43,7 +43,7 @@ using System.Diagnostics;
         {
             this.ThrowIfDisposedOrNotOpen();
             ApplyRemoteAddress(message);
-            var res = WfHelper.WorkflowInvoker(message, repositorySettingName, timeout, trackingParticipent);
+            var res = WfHelper.WorkflowInvoker(message, repositorySettingName, timeout, trackingParticipant);
         }
     }
 }

@@ -12,7 +12,7 @@ using System.Diagnostics;
     public class WorkflowRequestChannel : OutputChannelBase, IRequestChannel
     {
         string repositorySettingName = null;
-        TrackingParticipant trackingParticipent = null;
+        TrackingParticipant trackingParticipant = null;
 
         internal WorkflowRequestChannel(
             ChannelManagerBase factory, 
@@ -21,7 +21,7 @@ using System.Diagnostics;
         {
             Trace.TraceInformation("WorkflowRequestChannel is initiated for remoteAddress={0}", remoteAddress);
             repositorySettingName = (factory as WorkflowChannelFactory<IRequestChannel>).RepositorySettingName;
-            trackingParticipent = (factory as WorkflowChannelFactory<IRequestChannel>).TrackingParticipant;
+            trackingParticipant = (factory as WorkflowChannelFactory<IRequestChannel>).TrackingParticipant;
         }
         internal WorkflowRequestChannel(
             ChannelManagerBase factory, System.ServiceModel.EndpointAddress remoteAddress
@@ -37,7 +37,7 @@ using System.Diagnostics;
         {
             this.ThrowIfDisposedOrNotOpen();
             ApplyRemoteAddress(message);
-            WorkflowApplication wf = WfHelper.CreateWorkflowApplication(message, repositorySettingName, trackingParticipent);
+            WorkflowApplication wf = WfHelper.CreateWorkflowApplication(message, repositorySettingName, trackingParticipant);
             return wf.BeginRun(timeout, callback, state);
         }
 
@@ -55,7 +55,7 @@ using System.Diagnostics;
         {
             this.ThrowIfDisposedOrNotOpen();
             ApplyRemoteAddress(message);
-            Message result = WfHelper.WorkflowInvoker(message, repositorySettingName, timeout, trackingParticipent);
+            Message result = WfHelper.WorkflowInvoker(message, repositorySettingName, timeout, trackingParticipant);
             return result;
         }
 

@@ -87,24 +87,24 @@ namespace WelvaLix.ActivityLibrary
                 
                 // The verb comes from the enum name, so enum members must be spelled as valid HTTP
                 // methods.
-                var responseTask = new HttpRequestMessage(new HttpMethod(this.Method.ToString()), this.AddressUri.Get(context));
+                var request = new HttpRequestMessage(new HttpMethod(this.Method.ToString()), this.AddressUri.Get(context));
 
-                responseTask.Content = this.Content.Get(context);
+                request.Content = this.Content.Get(context);
                 if (this.Headers != null && this.Headers.Get(context) != null)
                 {
-                    var pard = this.Headers.Get(context);
-                    foreach (var key in pard.Keys)
+                    var headers = this.Headers.Get(context);
+                    foreach (var key in headers.Keys)
                     {
                         // Only request headers are accepted here; content headers such as
                         // Content-Type throw and must be set on the HttpContent. For a key holding
                         // several values, the indexer returns them joined with commas.
-                        responseTask.Headers.Add((string)key, pard[(string)key]);
+                        request.Headers.Add((string)key, headers[(string)key]);
                     }
                 }
 
                 // ResponseContentRead buffers the whole body before the task completes, so
                 // EndExecute gets a fully read response.
-                return httpClient.SendAsync(responseTask, HttpCompletionOption.ResponseContentRead).ToAPM(callback, state);
+                return httpClient.SendAsync(request, HttpCompletionOption.ResponseContentRead).ToAPM(callback, state);
             }
             catch (Exception ex)
             {

@@ -15,13 +15,13 @@ namespace WelvaLix.ClassExtensions
         {
             if (message.Version == MessageVersion.None)
             {
-                object httpRequestMessageProperty;
-                if(!message.Properties.TryGetValue(HttpResponseMessageProperty.Name, out httpRequestMessageProperty))
+                object httpResponseMessageProperty;
+                if(!message.Properties.TryGetValue(HttpResponseMessageProperty.Name, out httpResponseMessageProperty))
                 {
-                    httpRequestMessageProperty = new HttpResponseMessageProperty();
-                    message.Properties.Add(HttpResponseMessageProperty.Name, httpRequestMessageProperty);
+                    httpResponseMessageProperty = new HttpResponseMessageProperty();
+                    message.Properties.Add(HttpResponseMessageProperty.Name, httpResponseMessageProperty);
                 }
-                ((dynamic)httpRequestMessageProperty).Headers.Add(name.LocalName, value);
+                ((dynamic)httpResponseMessageProperty).Headers.Add(name.LocalName, value);
                 return message;
             }
 
