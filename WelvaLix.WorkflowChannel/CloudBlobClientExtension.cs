@@ -26,8 +26,7 @@ namespace WelvaLix.WorkflowChannel
                 }
                 else
                 {
-                    Uri fileAQ = new Uri(relativeOrAbsoluteUri);
-                    return new Uri(uri, fileAQ.AbsolutePath);
+                    return new Uri(uri, uriResult.AbsolutePath);
                 }
             }
             else // We have partial http base + path or only relative file
@@ -44,8 +43,7 @@ namespace WelvaLix.WorkflowChannel
                     path = sep + relativeOrAbsoluteUri;
                 }
 
-                string escapepath = Uri.EscapeUriString(path);
-                result.Path += escapepath;
+                result.Path += Uri.EscapeUriString(path);
                 return result.Uri;
             }
         }

@@ -57,9 +57,9 @@ namespace WelvaLix.WorkflowChannel
                     if (!string.IsNullOrEmpty(ticketId))
                     {
                         if (query.QueryAnnotations.ContainsKey("__ticketID"))
-                            query.QueryAnnotations["__ticketID"] = ticketId.ToString();
+                            query.QueryAnnotations["__ticketID"] = ticketId;
                         else
-                            query.QueryAnnotations.Add("__ticketID", ticketId.ToString());
+                            query.QueryAnnotations.Add("__ticketID", ticketId);
                     }
                 }
             }
@@ -108,7 +108,7 @@ namespace WelvaLix.WorkflowChannel
             var instanceProperty = runAsyncResultType.BaseType.GetProperty("Instance", f);
             var wfa = instanceProperty.GetValue(result, null) as System.Activities.WorkflowApplication;
 
-            var rpc = result.AsyncState.GetType().GetField("Rpc", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(result.AsyncState);
+            var rpc = result.AsyncState.GetType().GetField("Rpc", f).GetValue(result.AsyncState);
             var requestField = System.Type.GetType("System.ServiceModel.Dispatcher.ProxyRpc, System.ServiceModel, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089").GetField("Request", f);
             var request = requestField.GetValue(rpc) as Message;
 
@@ -230,9 +230,9 @@ namespace WelvaLix.WorkflowChannel
                     if (!string.IsNullOrEmpty(ticketId))
                     {
                         if (query.QueryAnnotations.ContainsKey("__ticketID"))
-                            query.QueryAnnotations["__ticketID"] = ticketId.ToString();
+                            query.QueryAnnotations["__ticketID"] = ticketId;
                         else
-                            query.QueryAnnotations.Add("__ticketID", ticketId.ToString());
+                            query.QueryAnnotations.Add("__ticketID", ticketId);
                     }
                 }
             }
@@ -246,8 +246,7 @@ namespace WelvaLix.WorkflowChannel
             {
                 foreach (KeyValuePair<string, object> output in outputs)
                 {
-                    string v = output.Value == null ? "(null)" : output.Value.ToString();
-                    Trace.TraceInformation("  {0} = {1}", output.Key, v);
+                    Trace.TraceInformation("  {0} = {1}", output.Key, output.Value == null ? "(null)" : output.Value.ToString());
                 }
 
                 if (outputs.ContainsKey(OutArgumentName) && outputs[OutArgumentName] != null)

@@ -43,7 +43,7 @@ using System.Diagnostics;
         {
             this.ThrowIfDisposedOrNotOpen();
             ApplyRemoteAddress(message);
-            var res = WfHelper.WorkflowInvoker(message, repositorySettingName, timeout, trackingParticipant);
+            WfHelper.WorkflowInvoker(message, repositorySettingName, timeout, trackingParticipant);
         }
     }
 }

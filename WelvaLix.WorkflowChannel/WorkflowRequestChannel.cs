@@ -55,8 +55,7 @@ using System.Diagnostics;
         {
             this.ThrowIfDisposedOrNotOpen();
             ApplyRemoteAddress(message);
-            Message result = WfHelper.WorkflowInvoker(message, repositorySettingName, timeout, trackingParticipant);
-            return result;
+            return WfHelper.WorkflowInvoker(message, repositorySettingName, timeout, trackingParticipant);
         }
 
     }

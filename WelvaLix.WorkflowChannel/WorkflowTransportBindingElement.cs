@@ -241,8 +241,7 @@ namespace WelvaLix.WorkflowChannel
         {
             get
             {
-                ConfigurationPropertyCollection properties = new ConfigurationPropertyCollection();
-                return properties;
+                return new ConfigurationPropertyCollection();
             }
         }
     }

@@ -93,12 +93,12 @@ namespace WelvaLix.ActivityLibrary
                 if (this.Headers != null && this.Headers.Get(context) != null)
                 {
                     var headers = this.Headers.Get(context);
-                    foreach (var key in headers.Keys)
+                    foreach (string key in headers.Keys)
                     {
                         // Only request headers are accepted here; content headers such as
                         // Content-Type throw and must be set on the HttpContent. For a key holding
                         // several values, the indexer returns them joined with commas.
-                        request.Headers.Add((string)key, headers[(string)key]);
+                        request.Headers.Add(key, headers[key]);
                     }
                 }
 
